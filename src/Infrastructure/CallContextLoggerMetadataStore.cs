@@ -1,0 +1,44 @@
+using NationalInstruments.SystemLink.Logging;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Runtime.Remoting.Messaging;
+
+namespace NationalInstruments.LicenseService.WebApi.Infrastructure
+{
+    /// <summary>
+    /// Stores logger metadata in CallContext, so each logical call flow carries its own dictionary.
+    /// </summary>
+    public class CallContextLoggerMetadataStore : ILoggerMetadataStore
+    {
+        private const string LoggerMetadataCallContextKey = "skyline.logger.metadata";
+
+        public IReadOnlyDictionary<string, object> Get()
+        {
+            return Metadata;
+        }
+
+        public void Set(string key, object value)
+        {
+            Metadata[key] = value;
+        }
+
+        /// <summary>
+        /// Created on first access and stored back in CallContext; later reads in the same flow get
+        /// the same dictionary.
+        /// </summary>
+        private ConcurrentDictionary<string, object> Metadata
+        {
+            get
+            {
+                var metadata = CallContext.GetData(LoggerMetadataCallContextKey) as ConcurrentDictionary<string, object>;
+                if (metadata == null)
+                {
+                    metadata = new ConcurrentDictionary<string, object>();
+                    CallContext.SetData(LoggerMetadataCallContextKey, metadata);
+                }
+
+                return metadata;
+            }
+        }
+    }
+}

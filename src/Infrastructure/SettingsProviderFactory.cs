@@ -1,0 +1,10 @@
+namespace NationalInstruments.LicenseService.WebApi.Infrastructure
+{
+    public static class SettingsProviderFactory
+    {
+        public static ISettingsProvider Create()
+        {
+            return new EnvironmentVariablesSettingsProvider();
+        }
+    }
+}
