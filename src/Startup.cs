@@ -49,7 +49,7 @@ namespace NationalInstruments.LicenseService.WebApi
                 .RegisterFactory<ILicenseClient>((c) => new MetricLicenseClientDecorator(new NILicenseManagerClient(), c.Resolve<ILogger>()), lifetimeManager: new HierarchicalLifetimeManager())
                 .RegisterFactory<IUserServicesClient>((c) => CreateUserServicesClient(settingsProvider, logger), lifetimeManager: new HierarchicalLifetimeManager());
             var config = new HttpConfiguration();
-            if (settingsProvider.Environment == Environment.Fake)
+            if (settingsProvider.Environment == SystemLinkEnvironment.Fake)
             {
                 SetupFakes(config, container);
             }

@@ -114,7 +114,7 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
 		private bool IsCompatibleDemoMode(ComponentStatus status, DemoStart demoStartMode)
 		{
 			return demoStartMode == DemoStart.NoDemoStart
-				|| status.Status != LicenseStatus.NotAvailable;
+				|| status.Status != LicenseStatus.NotFound;
 		}
 
 		private void AddStatusToCache(ComponentStatusRequest request, ComponentStatus status)

@@ -23,9 +23,9 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
         private static readonly Dictionary<NationalInstruments.LicenseService.Model.DemoStart, DemoStartMode>
             StartDemoEnumMap = new Dictionary<NationalInstruments.LicenseService.Model.DemoStart, DemoStartMode>
             {
-                {NationalInstruments.LicenseService.Model.DemoStart.Automatic, DemoStartMode.Automatic},
-                {NationalInstruments.LicenseService.Model.DemoStart.Manual, DemoStartMode.Manual},
-                {NationalInstruments.LicenseService.Model.DemoStart.SwitchToEvaluation, DemoStartMode.SwitchToEvaluation},
+                {NationalInstruments.LicenseService.Model.DemoStart.DemoStartAny, DemoStartMode.Automatic},
+                {NationalInstruments.LicenseService.Model.DemoStart.NoDemoStart, DemoStartMode.Manual},
+                {NationalInstruments.LicenseService.Model.DemoStart.DemoStartExact, DemoStartMode.SwitchToEvaluation},
             };
 
         private static readonly Dictionary<NationalInstruments.LicenseService.Model.LicenseStatus, CheckoutStatus>

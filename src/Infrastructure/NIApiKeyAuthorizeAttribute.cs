@@ -21,7 +21,7 @@ namespace NationalInstruments.LicenseService.WebApi.Infrastructure
         private string _requiredAction;
         private bool _global;
 
-        public NIApiKeyAuthorizeAttribute(string requiredAction = null, bool global = false)
+        public NIApiKeyAuthorizeAttribute(string requiredAction = null, bool global = false, bool skipValidation = false)
         {
             _requiredAction = requiredAction;
             _global = global;

@@ -69,7 +69,7 @@ namespace NationalInstruments.LicenseService.WebApi.Services
             // The org is fetched with the whitelisted API key from settings, not a per-user key.
             var orgResponse = await _userServicesClient.GetSystemLinkOrgAsync(_settingsProvider.WhitelistedApiKey).ConfigureAwait(false);
 
-            if (GetLicenseStatus(orgResponse) == LicenseStatus.Unlicensed)
+            if (GetLicenseStatus(orgResponse) == LicenseStatus.NotFound)
             {
                 // Nothing to archive means no evaluation attempt and no backoff change.
                 if (AnyWorkspaceNeedsArchiving(orgResponse.Workspaces) == false)
@@ -78,9 +78,9 @@ namespace NationalInstruments.LicenseService.WebApi.Services
                     return;
                 }
 
-                // Any status other than Unlicensed after starting an evaluation counts as success
+                // Any status other than NotFound after starting an evaluation counts as success
                 // and skips archiving for this run.
-                if (TryStartEvaluationAndGetLicenseStatus(orgResponse) != LicenseStatus.Unlicensed)
+                if (TryStartEvaluationAndGetLicenseStatus(orgResponse) != LicenseStatus.NotFound)
                 {
                     _logger.LogInfo($"Started evaluation for {AdvancedLicenseComponentName}. Skipping");
                     return;
@@ -157,7 +157,7 @@ namespace NationalInstruments.LicenseService.WebApi.Services
             var componentStatusRequest = new ComponentStatusRequest(AdvancedLicenseComponentName, GetAdvancedLicenseComponentVersion());
 
             // This call is expected to return the same information back with eith license status updated
-            var result = _licenseFacade.StartEvaluation(orgResponse.Id, new[] { componentStatusRequest }, autoShare: false);
+            var result = _licenseFacade.StartEvaluation(orgResponse.Id, new[] { componentStatusRequest }, requireExactVersion: false);
 
             return result.First().Status;
         }
