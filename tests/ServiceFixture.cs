@@ -8,6 +8,10 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Xunit;
+
+// The service reads its settings from environment variables, which every test shares.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NationalInstruments.LicenseService.Tests
 {
@@ -57,7 +61,7 @@ namespace NationalInstruments.LicenseService.Tests
             _userServices.Dispose();
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
