@@ -46,74 +46,95 @@ namespace Microsoft.Owin.Hosting
         {
             public HttpMessageHandler Handler { get; set; }
         }
+    }
 
-        private sealed class HttpListenerServer : IDisposable
+    /// <summary>
+    /// Serves a URL with System.Net.HttpListener, passing each request to a message handler.
+    /// </summary>
+    internal sealed class HttpListenerServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly HttpMessageInvoker _invoker;
+
+        public HttpListenerServer(string url, HttpMessageHandler handler)
         {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly HttpMessageInvoker _invoker;
+            _invoker = new HttpMessageInvoker(handler);
+            _listener.Prefixes.Add(url.TrimEnd('/') + "/");
+            _listener.Start();
+            Task.Run(ListenAsync);
+        }
 
-            public HttpListenerServer(string url, HttpMessageHandler handler)
-            {
-                _invoker = new HttpMessageInvoker(handler);
-                _listener.Prefixes.Add(url.TrimEnd('/') + "/");
-                _listener.Start();
-                Task.Run(ListenAsync);
-            }
+        public void Dispose()
+        {
+            _listener.Close();
+            _invoker.Dispose();
+        }
 
-            public void Dispose()
+        private async Task ListenAsync()
+        {
+            while (_listener.IsListening)
             {
-                _listener.Close();
-                _invoker.Dispose();
-            }
-
-            private async Task ListenAsync()
-            {
-                while (_listener.IsListening)
+                HttpListenerContext context;
+                try
                 {
-                    HttpListenerContext context;
-                    try
-                    {
-                        context = await _listener.GetContextAsync().ConfigureAwait(false);
-                    }
-                    catch (Exception) when (!_listener.IsListening)
-                    {
-                        return;
-                    }
+                    context = await _listener.GetContextAsync().ConfigureAwait(false);
+                }
+                catch (Exception) when (!_listener.IsListening)
+                {
+                    return;
+                }
 
-                    _ = Task.Run(() => ServeAsync(context));
+                _ = Task.Run(() => ServeAsync(context));
+            }
+        }
+
+        private async Task ServeAsync(HttpListenerContext context)
+        {
+            var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url)
+            {
+                Content = new StreamContent(context.Request.InputStream)
+            };
+            foreach (var name in context.Request.Headers.AllKeys)
+            {
+                var values = context.Request.Headers.GetValues(name);
+                if (!request.Headers.TryAddWithoutValidation(name, values))
+                {
+                    request.Content.Headers.TryAddWithoutValidation(name, values);
                 }
             }
 
-            private async Task ServeAsync(HttpListenerContext context)
+            using (var response = await _invoker.SendAsync(request, CancellationToken.None).ConfigureAwait(false))
             {
-                var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url)
+                context.Response.StatusCode = (int)response.StatusCode;
+                var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
+                foreach (var header in headers.Where(h => h.Key != "Content-Length"))
                 {
-                    Content = new StreamContent(context.Request.InputStream)
-                };
-                foreach (var name in context.Request.Headers.AllKeys)
-                {
-                    var values = context.Request.Headers.GetValues(name);
-                    if (!request.Headers.TryAddWithoutValidation(name, values))
-                    {
-                        request.Content.Headers.TryAddWithoutValidation(name, values);
-                    }
+                    context.Response.Headers[header.Key] = string.Join(", ", header.Value);
                 }
 
-                using (var response = await _invoker.SendAsync(request, CancellationToken.None).ConfigureAwait(false))
-                {
-                    context.Response.StatusCode = (int)response.StatusCode;
-                    var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
-                    foreach (var header in headers.Where(h => h.Key != "Content-Length"))
-                    {
-                        context.Response.Headers[header.Key] = string.Join(", ", header.Value);
-                    }
-
-                    var body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
+                var body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
             }
+        }
+    }
+
+    /// <summary>
+    /// Answers each request with a function of it.
+    /// </summary>
+    internal class ResponseHandler : HttpMessageHandler
+    {
+        private readonly Func<HttpRequestMessage, HttpResponseMessage> _respond;
+
+        public ResponseHandler(Func<HttpRequestMessage, HttpResponseMessage> respond)
+        {
+            _respond = respond;
+        }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(_respond(request));
         }
     }
 }

@@ -2,6 +2,7 @@
 // a Swagger 2.0 document built from Web API's ApiExplorer with the configured info and each
 // action's SwaggerResponse attributes, and EnableSwaggerUi serves swagger/ui/index, a plain page
 // that links to it. XML comments are not read.
+using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
 using Swashbuckle.Swagger.Annotations;
 using System;
@@ -9,8 +10,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 
@@ -189,21 +188,6 @@ namespace Swashbuckle.Application
         {
             _contact[key] = value;
             return this;
-        }
-    }
-
-    internal class ResponseHandler : HttpMessageHandler
-    {
-        private readonly Func<HttpRequestMessage, HttpResponseMessage> _respond;
-
-        public ResponseHandler(Func<HttpRequestMessage, HttpResponseMessage> respond)
-        {
-            _respond = respond;
-        }
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            return Task.FromResult(_respond(request));
         }
     }
 }

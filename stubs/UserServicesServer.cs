@@ -2,16 +2,16 @@
 // a localhost URL and answers UserServicesClient's four calls from a JSON data file: API keys with
 // their org, user and policies, and each org's workspaces. Unknown keys are refused with 401.
 // Changes are kept in memory and logged, never written back to the file.
-using NationalInstruments.SystemLink.Auth;
+using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace NationalInstruments.SystemLink.Auth.Server
 {
@@ -19,16 +19,14 @@ namespace NationalInstruments.SystemLink.Auth.Server
     {
         private const string WorkspacesPath = "/workspaces/";
 
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly IDisposable _server;
         private readonly UserServicesData _data;
 
         /// <param name="url">Where to listen, such as http://localhost:12801/</param>
         public UserServicesServer(string url, string dataFile)
         {
             _data = JsonConvert.DeserializeObject<UserServicesData>(File.ReadAllText(dataFile));
-            _listener.Prefixes.Add(url);
-            _listener.Start();
-            Task.Run(ListenAsync);
+            _server = new HttpListenerServer(url, new ResponseHandler(Answer));
         }
 
         /// <summary>
@@ -45,107 +43,81 @@ namespace NationalInstruments.SystemLink.Auth.Server
 
         public void Dispose()
         {
-            _listener.Close();
+            _server.Dispose();
         }
 
-        private async Task ListenAsync()
+        private HttpResponseMessage Answer(HttpRequestMessage request)
         {
-            while (_listener.IsListening)
+            var body = request.Content.ReadAsStringAsync().Result;
+            object result;
+            HttpStatusCode status;
+            lock (_data)
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync().ConfigureAwait(false);
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-
-                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                int status;
-                object result;
-                lock (_data)
-                {
-                    status = Answer(context.Request, body, out result);
-                }
-
-                var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(result));
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                status = Answer(request, body, out result);
             }
+
+            return new HttpResponseMessage(status) { Content = new StringContent(JsonConvert.SerializeObject(result), Encoding.UTF8, "application/json") };
         }
 
-        private int Answer(HttpListenerRequest request, string body, out object result)
+        private HttpStatusCode Answer(HttpRequestMessage request, string body, out object result)
         {
             result = null;
-            var key = _data.ApiKeys.FirstOrDefault(k => k.Key == request.Headers[UserServicesClient.ApiKeyHeader]);
+            request.Headers.TryGetValues(UserServicesClient.ApiKeyHeader, out var apiKeys);
+            var key = _data.ApiKeys.FirstOrDefault(k => k.Key == apiKeys?.First());
             if (key == null)
             {
-                return 401;
+                return HttpStatusCode.Unauthorized;
             }
 
-            var org = _data.Orgs.First(o => o.Id == key.OrgId);
-            var path = request.Url.AbsolutePath;
-            if (request.HttpMethod == "GET" && path == "/auth")
+            var org = _data.Orgs.First(o => o.Id == key.Org.Id);
+            var path = request.RequestUri.AbsolutePath;
+            if (request.Method == HttpMethod.Get && path == "/auth")
             {
-                result = new AuthResult
-                {
-                    Status = AuthStatus.ApiKeyValid,
-                    Org = new AuthEntity { Id = key.OrgId },
-                    User = new AuthEntity { Id = key.UserId },
-                    Policies = key.Policies
-                };
+                result = key;
             }
-            else if (request.HttpMethod == "GET" && path == "/org")
+            else if (request.Method == HttpMethod.Get && path == "/org")
             {
                 result = org;
             }
-            else if (request.HttpMethod == "POST" && path == "/session-keys")
+            else if (request.Method == HttpMethod.Post && path == "/session-keys")
             {
                 var sessionRequest = JsonConvert.DeserializeObject<CreateSessionKeyRequest>(body);
-                var sessionKey = new ApiKey { Key = Guid.NewGuid().ToString("N"), OrgId = sessionRequest.OrgId, UserId = key.UserId, Policies = sessionRequest.Policies };
+                var sessionKey = new ApiKey { Key = Guid.NewGuid().ToString("N"), Org = new AuthEntity { Id = sessionRequest.OrgId }, User = key.User, Policies = sessionRequest.Policies };
                 _data.ApiKeys.Add(sessionKey);
                 result = new SessionKey { Secret = sessionKey.Key };
             }
-            else if (request.HttpMethod == "PUT" && path.StartsWith(WorkspacesPath))
+            else if (request.Method == HttpMethod.Put && path.StartsWith(WorkspacesPath))
             {
                 var id = Uri.UnescapeDataString(path.Substring(WorkspacesPath.Length));
                 var index = org.Workspaces.FindIndex(w => w.Id == id);
                 if (index < 0)
                 {
-                    return 404;
+                    return HttpStatusCode.NotFound;
                 }
 
                 if (!PolicyEvaluator.IsAllowed(new ResourceId(id), "workspace:Update", key.Policies))
                 {
-                    return 403;
+                    return HttpStatusCode.Forbidden;
                 }
 
                 var workspace = JsonConvert.DeserializeObject<WorkspaceDefinition>(body);
                 org.Workspaces[index] = new WorkspaceDefinition(id, workspace.Name, workspace.Enabled, workspace.Default);
-                Console.WriteLine($"User services stand-in: workspace {id} of org {org.Id} updated by {key.UserId}: enabled {workspace.Enabled}");
+                Console.WriteLine($"User services stand-in: workspace {id} of org {org.Id} updated by {key.User.Id}: enabled {workspace.Enabled}");
             }
             else
             {
-                return 404;
+                return HttpStatusCode.NotFound;
             }
 
-            return 200;
+            return HttpStatusCode.OK;
         }
 
-        private class ApiKey
+        /// <summary>
+        /// A key with what the user services answer for it; Status is ApiKeyValid.
+        /// </summary>
+        private class ApiKey : AuthResult
         {
             public string Key { get; set; }
-
-            public string OrgId { get; set; }
-
-            public string UserId { get; set; }
-
-            public List<AuthPolicy> Policies { get; set; }
         }
 
         private class UserServicesData
