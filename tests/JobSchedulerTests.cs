@@ -9,15 +9,16 @@ namespace NationalInstruments.LicenseService.Tests
     public class JobSchedulerTests
     {
         [Fact]
-        public void RecurringRunsSlowDownByTheJobsBackoffMultiplier()
+        public void RecurringRunsSlowDownByTheJobsBackoffMultiplierAndRecoverWhenItFallsBack()
         {
             var job = new CountingJob();
             new JobScheduler(100, new Logger(new LoggerOptionsBuilder().Build())).Start(job);
 
-            // Runs at about 100, 300, 700 and 1500 ms; without the backoff, twelve would run.
-            Thread.Sleep(1200);
+            // Runs at about 100 and 500 ms, then every 100 ms: eight by 1250 ms. Without the
+            // backoff twelve would run; without the recovery, three.
+            Thread.Sleep(1250);
 
-            Assert.InRange(job.Runs, 2, 5);
+            Assert.InRange(job.Runs, 6, 9);
         }
 
         private class CountingJob : IJob
@@ -26,7 +27,7 @@ namespace NationalInstruments.LicenseService.Tests
 
             public int Runs => _runs;
 
-            public int BackoffMultiplier => 2;
+            public int BackoffMultiplier => _runs == 1 ? 4 : 1;
 
             public Task RunAsync()
             {

@@ -42,6 +42,16 @@ namespace NationalInstruments.LicenseService.Tests
         }
 
         [Fact]
+        public void SameComponentAskedTwiceGetsAStatusForEach()
+        {
+            var name = Guid.NewGuid().ToString();
+
+            var statuses = _facade.GetComponentsStatuses("org", new[] { new ComponentStatusRequest(name, "1.0"), new ComponentStatusRequest(name, "1.0") });
+
+            Assert.Equal(2, statuses.Count(s => s.Name == name));
+        }
+
+        [Fact]
         public void StatusMissingFromTheClientIsNotAvailable()
         {
             _licenseClient.AnswerNothing = true;

@@ -97,7 +97,8 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
 
 			return requests
 				.Zip(componentStatuses, (r, s) => new { Request = r, Status = s })
-				.ToDictionary(r => r.Request, r => r.Status);
+				.GroupBy(r => r.Request)
+				.ToDictionary(g => g.Key, g => g.First().Status);
 		}
 
 		private ComponentStatus GetStatusFromCache(ComponentStatusRequest request, DemoStart demoStartMode)

@@ -19,22 +19,26 @@ namespace NationalInstruments.LicenseService.WebApi.Infrastructure
 
         public void Set(string key, object value)
         {
-            Metadata[key] = value;
+            // Copied on write, so a value set in one call flow never reaches a flow that shares
+            // the dictionary it started with.
+            var metadata = new ConcurrentDictionary<string, object>(Metadata);
+            metadata[key] = value;
+            CallContext.LogicalSetData(LoggerMetadataCallContextKey, metadata);
         }
 
         /// <summary>
-        /// Created on first access and stored back in CallContext; later reads in the same flow get
-        /// the same dictionary.
+        /// Created on first access and stored back in the logical CallContext, which flows across
+        /// awaits; later reads in the same flow get the same dictionary.
         /// </summary>
         private ConcurrentDictionary<string, object> Metadata
         {
             get
             {
-                var metadata = CallContext.GetData(LoggerMetadataCallContextKey) as ConcurrentDictionary<string, object>;
+                var metadata = CallContext.LogicalGetData(LoggerMetadataCallContextKey) as ConcurrentDictionary<string, object>;
                 if (metadata == null)
                 {
                     metadata = new ConcurrentDictionary<string, object>();
-                    CallContext.SetData(LoggerMetadataCallContextKey, metadata);
+                    CallContext.LogicalSetData(LoggerMetadataCallContextKey, metadata);
                 }
 
                 return metadata;

@@ -54,8 +54,8 @@ namespace NationalInstruments.LicenseService.WebApi.Infrastructure
         private static string ToCamelCase(string fieldName)
         {
             // Lowers the first character, e.g. Components becomes components; an empty segment
-            // throws.
-            return char.ToLowerInvariant(fieldName[0]) + fieldName.Substring(1);
+            // stays empty.
+            return fieldName.Length == 0 ? fieldName : char.ToLowerInvariant(fieldName[0]) + fieldName.Substring(1);
         }
     }
 }

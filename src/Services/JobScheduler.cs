@@ -78,12 +78,11 @@ namespace NationalInstruments.LicenseService.WebApi.Services
 
         private void SetRecurringTimerInterval(Timer timer, int backoffMultiplier = 1)
         {
-            // The multiplier compounds on the current interval, not the base one: with a 60000 ms
-            // interval and multiplier 2 on two runs, it goes to 120000 and then 240000 ms. It is
-            // never reset here.
-            var newTimerIntervalMs = timer.Interval * backoffMultiplier;
+            // The multiplier applies to the base interval: with a 60000 ms interval and multiplier 2
+            // it goes to 120000 ms, and back to 60000 ms when the multiplier falls back to 1.
+            var newTimerIntervalMs = _jobIntervalMs * backoffMultiplier;
 
-            if (timer.Interval != newTimerIntervalMs)  // Don't do anything if multiplier is 1
+            if (timer.Interval != newTimerIntervalMs)  // Don't do anything if the interval is unchanged
             {
                 // A zero or negative multiplier would give a zero or negative interval; this
                 // throws, and RunJob's catch logs it.
