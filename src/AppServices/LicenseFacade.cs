@@ -51,6 +51,7 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
 			List<ComponentStatusRequest> requestsNotInCache = results
 				.Where(result => result.Status == null)
 				.Select(result => result.Request)
+				.Distinct()
 				.ToList();
 
 			Dictionary<ComponentStatusRequest, ComponentStatus> retrievedResults = new Dictionary<ComponentStatusRequest, ComponentStatus>();
@@ -97,8 +98,7 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
 
 			return requests
 				.Zip(componentStatuses, (r, s) => new { Request = r, Status = s })
-				.GroupBy(r => r.Request)
-				.ToDictionary(g => g.Key, g => g.First().Status);
+				.ToDictionary(r => r.Request, r => r.Status);
 		}
 
 		private ComponentStatus GetStatusFromCache(ComponentStatusRequest request, DemoStart demoStartMode)
