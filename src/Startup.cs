@@ -85,7 +85,7 @@ namespace NationalInstruments.LicenseService.WebApi
 
         private static void SetupBackgroundServices(IUnityContainer container)
         {
-            var interval = (int)TimeSpan.FromMinutes(30).TotalMilliseconds;
+            var interval = TimeSpan.FromMinutes(30).TotalMilliseconds;
             var logger = container.Resolve<ILogger>();
             var workspaceArchiver = container.Resolve<WorkspaceArchiver>();
             var jobScheduler = new JobScheduler(interval, logger);
