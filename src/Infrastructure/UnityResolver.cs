@@ -10,7 +10,7 @@ namespace NationalInstruments.LicenseService.WebApi.Infrastructure
     /// Adapts the Unity container to Web API's dependency resolver; each scope is a child
     /// container.
     /// </summary>
-    public class UnityResolver : IDependencyResolver, IDependencyScope, IDisposable
+    public class UnityResolver : IDependencyResolver
     {
         private bool _disposed;
         private IUnityContainer _container;
