@@ -20,25 +20,25 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
         /// </summary>
         private static readonly Client NilmClient = new Client(CultureInfo.CurrentCulture);
 
-        private static readonly Dictionary<NationalInstruments.LicenseService.Model.DemoStart, DemoStartMode>
-            StartDemoEnumMap = new Dictionary<NationalInstruments.LicenseService.Model.DemoStart, DemoStartMode>
+        private static readonly Dictionary<DemoStart, DemoStartMode>
+            StartDemoEnumMap = new Dictionary<DemoStart, DemoStartMode>
             {
-                {NationalInstruments.LicenseService.Model.DemoStart.DemoStartAny, DemoStartMode.Automatic},
-                {NationalInstruments.LicenseService.Model.DemoStart.NoDemoStart, DemoStartMode.Manual},
-                {NationalInstruments.LicenseService.Model.DemoStart.DemoStartExact, DemoStartMode.SwitchToEvaluation},
+                {DemoStart.DemoStartAny, DemoStartMode.Automatic},
+                {DemoStart.NoDemoStart, DemoStartMode.Manual},
+                {DemoStart.DemoStartExact, DemoStartMode.SwitchToEvaluation},
             };
 
-        private static readonly Dictionary<NationalInstruments.LicenseService.Model.LicenseStatus, CheckoutStatus>
+        private static readonly Dictionary<LicenseStatus, CheckoutStatus>
             LicenseStatusEnumMap =
-                new Dictionary<NationalInstruments.LicenseService.Model.LicenseStatus, CheckoutStatus>
+                new Dictionary<LicenseStatus, CheckoutStatus>
                 {
-                    {NationalInstruments.LicenseService.Model.LicenseStatus.Valid, CheckoutStatus.Success},
+                    {LicenseStatus.Valid, CheckoutStatus.Success},
                     {
-                        NationalInstruments.LicenseService.Model.LicenseStatus.SuccessConcurrentLimitReached,
+                        LicenseStatus.SuccessConcurrentLimitReached,
                         CheckoutStatus.SuccessConcurrentLimitReached
                     },
-                    {NationalInstruments.LicenseService.Model.LicenseStatus.Expired, CheckoutStatus.Expired},
-                    {NationalInstruments.LicenseService.Model.LicenseStatus.NotFound, CheckoutStatus.Failure}
+                    {LicenseStatus.Expired, CheckoutStatus.Expired},
+                    {LicenseStatus.NotFound, CheckoutStatus.Failure}
                 };
 
         public IEnumerable<ComponentStatus> CheckOut(
@@ -171,8 +171,7 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
             return -1; // no licence information
         }
 
-        private static DemoStartMode GetLicenseManagerDemoStartMode(NationalInstruments.LicenseService.Model.DemoStart
-            licenseServiceDemoStartMode)
+        private static DemoStartMode GetLicenseManagerDemoStartMode(DemoStart licenseServiceDemoStartMode)
         {
             if (StartDemoEnumMap.TryGetValue(licenseServiceDemoStartMode, out var demoStartMode))
             {
@@ -194,7 +193,7 @@ namespace NationalInstruments.LicenseService.WebApi.AppServices
                 return LicenseStatusEnumMap.First(x => x.Value == licenseManagerCheckOutStatus).Key;
             }
 
-            return NationalInstruments.LicenseService.Model.LicenseStatus.NotFound;
+            return LicenseStatus.NotFound;
         }
 
         /// <summary>
