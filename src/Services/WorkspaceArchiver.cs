@@ -156,7 +156,7 @@ namespace NationalInstruments.LicenseService.WebApi.Services
         {
             var componentStatusRequest = new ComponentStatusRequest(AdvancedLicenseComponentName, GetAdvancedLicenseComponentVersion());
 
-            // This call is expected to return the same information back with eith license status updated
+            // This call is expected to return the same information back with its license status updated
             var result = _licenseFacade.StartEvaluation(orgResponse.Id, new[] { componentStatusRequest }, requireExactVersion: false);
 
             return result.First().Status;
